@@ -1,0 +1,41 @@
+using System.Text.Json;
+using System.Text.Json.Nodes;
+using System.Security.Cryptography;
+using Microsoft.AspNetCore.Mvc;
+
+namespace cybeVo.Controllers;
+
+public sealed partial class CalroriaController : ControllerBase
+{
+    /// <summary>
+    /// Swaps the base64 "Result" field for its decoded text. Input that is not valid JSON, or not a
+    /// JSON object, comes back unchanged.
+    /// </summary>
+    private static string FindCertificateResultToUnicode(string response)
+    {
+        try
+        {
+            var root = JsonNode.Parse(response);
+            if (root is not JsonObject obj)
+            {
+                return response;
+            }
+
+            var result = (string?)root["Result"];
+            obj["Result"] = Base64ToUnicode(result);
+            return obj.ToJsonString(new JsonSerializerOptions { WriteIndented = false });
+        }
+        catch (JsonException)
+        {
+            return response;
+        }
+    }
+
+    private static string GenerateRandomString(int length = 16)
+    {
+        const string chars = "ABCDEFGHIJKLMNOPQRSTUVWXYZabcdefghijklmnopqrstuvwxyz0123456789";
+        // Each character is picked uniformly from the 62 letters and digits, so a default
+        // 16-character token carries about 95 bits.
+        return RandomNumberGenerator.GetString(chars, length);
+    }
+}

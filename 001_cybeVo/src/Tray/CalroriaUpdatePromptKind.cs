@@ -1,0 +1,10 @@
+namespace cybeVo.Tray;
+
+/// <summary>
+/// Which update prompt the tray shows, a new version or a repair.
+/// </summary>
+public enum CalroriaUpdatePromptKind
+{
+    NewVersion,
+    Repair,
+}
