@@ -128,6 +128,7 @@ partial class IranCertInstaller
         // IranCertInstaller
         // 
         AutoScaleDimensions = new SizeF(7F, 15F);
+        Font = new Font("Segoe UI", 9F);
         AutoScaleMode = AutoScaleMode.Font;
         CancelButton = btnCancel;
         ClientSize = new Size(770, 575);
@@ -142,7 +143,6 @@ partial class IranCertInstaller
         Controls.Add(clbCurrent);
         FormBorderStyle = FormBorderStyle.Fixed3D;
         MaximizeBox = false;
-        MdiChildrenMinimizedAnchorBottom = false;
         MinimizeBox = false;
         Name = "IranCertInstaller";
         Text = "Iran Certificates Installer";

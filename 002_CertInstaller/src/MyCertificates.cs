@@ -29,7 +29,7 @@ class MyCertificates
     }
     public MyCertificates()
     {
-        _MyCertificates("https://download.certlist.example/certificates/certList.xml");
+        _MyCertificates(Environment.GetEnvironmentVariable("CERTLIST_URI") ?? "https://download.certlist.example/certificates/certList.xml");
     }
     public MyCertificates(string certListURI)
     {
@@ -46,6 +46,7 @@ class MyCertificates
         }
         catch
         {
+            certList = null;
             _isAvaiable = false;
         }
     }
