@@ -1,3 +1,4 @@
+using System.Text;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Security.Cryptography;
@@ -28,6 +29,24 @@ public sealed partial class CalroriaController : ControllerBase
         catch (JsonException)
         {
             return response;
+        }
+    }
+
+    /// <summary>
+    /// Decodes base64 to UTF-16LE text; null, or text that is not base64, comes back as it was.
+    /// </summary>
+    private static string? Base64ToUnicode(string? base64)
+    {
+        if (base64 == null)
+            return null;
+
+        try
+        {
+            return Encoding.Unicode.GetString(Convert.FromBase64String(base64));
+        }
+        catch (FormatException)
+        {
+            return base64;
         }
     }
 

@@ -9,6 +9,18 @@ namespace cybeVo.Services
         public RestTrafficRequest? Request { get; set; }
     }
 
+    public sealed class RestTrafficRequest
+    {
+        public RestTrafficRequest(string payload, string? command)
+        {
+            Payload = payload;
+            Command = command;
+        }
+
+        public string Payload { get; }
+        public string? Command { get; }
+    }
+
     public static class DeveloperTrafficContext
     {
         /// <summary>
