@@ -5,6 +5,6 @@ namespace cybeVo.Tray;
 /// </summary>
 public enum CalroriaUpdatePromptKind
 {
-    NewVersion,
+    Update,
     Repair,
 }
