@@ -80,6 +80,24 @@ public sealed class ServiceTests
     }
 
     [Fact]
+    public async Task RestCommandsRelayTheirModelsToTheSessionOfTheirInfo()
+    {
+        using var factory = CreateFactory();
+        var client = factory.CreateClient();
+        var info = (await PostAsync(client, "/calroria/SetConfig")).GetProperty("tab").GetString()!;
+
+        var found = await PostAsync(client, "/calroria/FindCertificate", new { info, issuer = "CN=Test" });
+        Assert.Equal(
+            "{\"command\":\"FindCertificate\",\"data\":{\"info\":\"" + info + "\",\"issuer\":\"CN=Test\",\"keyUsages\":null},\"tab\":\"restAPI\",\"info\":\"" + info + "\"}",
+            found.GetProperty("Result").GetString());
+        Assert.Equal(info, found.GetProperty("tab").GetString());
+
+        var decrypted = await PostAsync(client, "/v6/calroria/Decrypt", new { info, cipher = "abc" });
+        Assert.Contains("\"command\":\"Decrypt\"", decrypted.GetProperty("Result").GetString());
+        Assert.Equal(info, decrypted.GetProperty("tab").GetString());
+    }
+
+    [Fact]
     public async Task WebSocketRelaysEachMessageToTheToolOfItsPath()
     {
         using var factory = CreateFactory();
@@ -117,8 +135,8 @@ public sealed class ServiceTests
     public async Task IdleProcessIsStoppedAndRestartedConfiguredThenTheIdleSessionIsRemoved()
     {
         using var factory = CreateFactory(
-            ("Calroria:ProcessIdleTimeout", "00:00:00.5"),
-            ("Calroria:SessionIdleTimeout", "00:00:03"),
+            ("Calroria:ProcessIdleTimeout", "00:00:01"),
+            ("Calroria:SessionIdleTimeout", "00:00:04"),
             ("Calroria:IdleCheckInterval", "00:00:00.1"));
         var sessions = factory.Services.GetRequiredService<SessionManager>();
         using var webSocket = await ConnectAsync(factory, "v6");
@@ -126,14 +144,16 @@ public sealed class ServiceTests
 
         Assert.Equal("ok", Result(await ExchangeAsync(webSocket, "{\"command\":\"SetConfig\",\"info\":\"idle\"}")));
         Assert.Equal(before + 1, ToolProcessCount());
-        await Task.Delay(1500);
+        await Task.Delay(2000);
         Assert.Equal(before, ToolProcessCount());
 
+        // A WebSocket session's process counts keep-alives as activity.
+        await ExchangeAsync(webSocket, "{\"command\":\"CalroriaIsAlive\",\"info\":\"idle\"}");
         var sign = "{\"command\":\"Sign\",\"info\":\"idle\"}";
         Assert.Equal(sign, Result(await ExchangeAsync(webSocket, sign)));
         Assert.True(sessions.TryGetSession("idle", out _));
 
-        await Task.Delay(4000);
+        await Task.Delay(5000);
         Assert.False(sessions.TryGetSession("idle", out _));
         Assert.Equal(before, ToolProcessCount());
     }
