@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using System.Reflection;
 using cybeVo.Services;
 
@@ -33,7 +34,7 @@ internal static class Program
             : CalroriaUpdatePromptKind.Repair;
 
         Application.EnableVisualStyles();
-        Application.Run(new CalroriaUpdatePromptForm(
+        using var form = new CalroriaUpdatePromptForm(
             promptKind,
             currentVersion,
             version,
@@ -41,7 +42,10 @@ internal static class Program
             files.Select(file => file.RelativePath).ToList(),
             progress => Task.Run(() => updater.UpdateFiles(files, progress)
                 ? new CalroriaUpdateInstallResult(true)
-                : new CalroriaUpdateInstallResult(false, updater.LastError?.Message))));
+                : new CalroriaUpdateInstallResult(false, updater.LastError?.Message)));
+        Application.Run(form);
+        if (form.RestartNow)
+            Process.Start("shutdown.exe", "/r /t 0");
         return 0;
     }
 }
