@@ -37,11 +37,11 @@ public class AdvancedCheckedListBox : CheckedListBox
 
         if (!enabled)
         {
-            _disabledItems.Add(index);
             if (isChecked)
             {
                 this.SetItemChecked(index, false);
             }
+            _disabledItems.Add(index);
         }
 
         Invalidate();
@@ -68,12 +68,12 @@ public class AdvancedCheckedListBox : CheckedListBox
             }
             else
             {
-                _disabledItems.Add(index);
-
                 if (this.GetItemChecked(index))
                 {
                     this.SetItemChecked(index, false);
                 }
+
+                _disabledItems.Add(index);
 
                 if (this.SelectedIndex == index)
                 {

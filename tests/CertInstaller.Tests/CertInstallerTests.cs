@@ -116,13 +116,16 @@ public sealed class CertInstallerTests : IClassFixture<StandInServer>, IDisposab
         using var listBox = new AdvancedCheckedListBox();
         listBox.Items.Add("first");
         listBox.Items.Add("second");
+        listBox.Items.Add("third", true);
         listBox.SetItemEnabled(0, false);
+        listBox.SetItemEnabled(2, false);
 
         listBox.SetItemChecked(0, true);
         listBox.SetItemChecked(1, true);
 
         Assert.False(listBox.GetItemChecked(0));
         Assert.True(listBox.GetItemChecked(1));
+        Assert.False(listBox.GetItemChecked(2));
     }
 
     private static void RunForm(bool installAll, bool removeAll)
