@@ -93,7 +93,7 @@ public sealed class PKIUpdaterTests : IDisposable
     }
 
     [Fact]
-    public void BadHashFailsAndInstallsNothing()
+    public void BadHashOrFailedCopyLeavesTheOldFiles()
     {
         var updater = LoadFeed(ServedFile("good.dll", "good") + ServedFile("bad.dll", "bad", hash: "0000000000000000000000000000000000000000"));
 
@@ -101,6 +101,15 @@ public sealed class PKIUpdaterTests : IDisposable
 
         Assert.IsType<InvalidDataException>(updater.LastError);
         Assert.Empty(Directory.GetFiles(_application));
+
+        File.WriteAllText(Path.Combine(_application, "a.dll"), "old");
+        Directory.CreateDirectory(Path.Combine(_application, "b.dll"));
+        updater = LoadFeed(ServedFile("a.dll", "new a") + ServedFile("b.dll", "new b"));
+
+        Assert.False(updater.UpdateFiles(updater.GetPendingFiles()));
+
+        Assert.Equal("old", File.ReadAllText(Path.Combine(_application, "a.dll")));
+        Assert.False(File.Exists(Path.Combine(_application, "a.dll.old")));
     }
 
     [Fact]

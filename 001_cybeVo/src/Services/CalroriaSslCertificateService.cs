@@ -343,6 +343,8 @@ namespace cybeVo.Services
             }
             catch (Exception ex)
             {
+                cancellationToken.ThrowIfCancellationRequested();
+
                 _logger.LogWarning(
                     ex,
                     "Download failed. Url={Url}",
@@ -415,7 +417,8 @@ namespace cybeVo.Services
                     savePath);
 
                 // A partly written file is removed so a later validity check does not load a
-                // truncated PFX; a delete failure is ignored so the method still reports false.
+                // truncated PFX; a delete failure is ignored so the method still reports false, or
+                // throws when the caller cancelled.
                 try
                 {
                     if (File.Exists(savePath))
@@ -427,6 +430,7 @@ namespace cybeVo.Services
                 {
                 }
 
+                cancellationToken.ThrowIfCancellationRequested();
                 return false;
             }
         }

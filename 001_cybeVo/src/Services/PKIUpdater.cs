@@ -189,6 +189,7 @@ public sealed class PKIUpdater
     {
         LastError = null;
         string tempFolder = Path.Combine(Path.GetTempPath(), "CybeVoUpdate", Guid.NewGuid().ToString("N"));
+        List<string> installedPaths = new();
 
         try
         {
@@ -248,6 +249,7 @@ public sealed class PKIUpdater
                     File.Move(destinationPath, backupPath);
                 }
 
+                installedPaths.Add(destinationPath);
                 File.Copy(sourcePath, destinationPath, overwrite: false);
             }
 
@@ -257,6 +259,24 @@ public sealed class PKIUpdater
         catch (Exception ex)
         {
             LastError = ex;
+
+            // Files installed so far are put back to their old versions, so a failed update
+            // leaves no mix of versions.
+            foreach (string installedPath in installedPaths)
+            {
+                try
+                {
+                    File.Delete(installedPath);
+                    if (File.Exists(installedPath + ".old"))
+                    {
+                        File.Move(installedPath + ".old", installedPath);
+                    }
+                }
+                catch
+                {
+                    // A file that cannot be put back must not hide the original update error.
+                }
+            }
 
             try
             {

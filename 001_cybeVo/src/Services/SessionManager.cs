@@ -182,15 +182,16 @@ public sealed class SessionManager
                 continue;
             }
 
-            // If another caller removed the entry first, skip it so only the remover disposes it.
-            if (!_sessions.TryRemove(info, out var removedSession))
+            // If another caller removed or replaced the entry first, skip it so only the remover
+            // disposes it and a newer session for the same key stays.
+            if (!_sessions.TryRemove(kvp))
             {
                 continue;
             }
 
             try
             {
-                removedSession.Dispose();
+                session.Dispose();
             }
             catch (Exception ex)
             {
