@@ -3,8 +3,6 @@ using cybeVo.Services;
 using cybeVo.Models;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.Extensions.Logging;
-using System.Drawing.Imaging;
-using System.Windows;
 using static cybeVo.Program;
 
 namespace cybeVo.Controllers;
@@ -197,7 +195,7 @@ public sealed partial class CalroriaController : ControllerBase
         Func<string, string>? transformResponse = null)
     {
         var request = new CalroriaRequest<string, TModel, string, string>(command, message, "restAPI", info);
-        string requestJson = JsonSerializer.Serialize(request, (JsonSerializerOptions?)null);
+        string requestJson = JsonSerializer.Serialize(request);
         string response = await _calroriaService.SendRawAsync(requestJson, GetCalroriaExecutableName(), cancellationToken);
         if (transformResponse != null)
             response = transformResponse(response);
