@@ -5,9 +5,9 @@ namespace cybeVo;
 /// <summary>
 /// A command as the signing tool reads it; data is generic so that a request model can be sent as is.
 /// </summary>
-public sealed class CalroriaRequest<T1, T2, T3, T4>
+public sealed class CalroriaRequest<TCommand, TData, TTab, TInfo>
 {
-    public CalroriaRequest(T1 command, T2 data, T3 tab, T4 info)
+    public CalroriaRequest(TCommand command, TData data, TTab tab, TInfo info)
     {
         Command = command;
         Data = data;
@@ -16,14 +16,14 @@ public sealed class CalroriaRequest<T1, T2, T3, T4>
     }
 
     [JsonPropertyName("command")]
-    public T1 Command { get; }
+    public TCommand Command { get; }
 
     [JsonPropertyName("data")]
-    public T2 Data { get; }
+    public TData Data { get; }
 
     [JsonPropertyName("tab")]
-    public T3 Tab { get; }
+    public TTab Tab { get; }
 
     [JsonPropertyName("info")]
-    public T4 Info { get; }
+    public TInfo Info { get; }
 }
