@@ -157,8 +157,7 @@ public sealed class CalroriaService
         if (string.Equals(command, "SetConfig", StringComparison.OrdinalIgnoreCase))
             session.SetConfigMessage(rawPayload);
 
-        var response = await session.SendAsync(rawPayload, cancellationToken);
-        return response;
+        return await session.SendAsync(rawPayload, cancellationToken);
     }
 
     /// <summary>

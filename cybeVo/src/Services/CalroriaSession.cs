@@ -64,8 +64,7 @@ public sealed class CalroriaSession : IDisposable
             Info,
             rawPayload.Length);
 
-        var response = await _processClient.SendAsync(rawPayload, cancellationToken);
-        return response;
+        return await _processClient.SendAsync(rawPayload, cancellationToken);
     }
 
     /// <summary>

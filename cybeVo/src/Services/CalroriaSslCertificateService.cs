@@ -67,12 +67,9 @@ namespace cybeVo.Services
         {
             try
             {
-                string appDirectory =
-                    AppContext.BaseDirectory;
-
                 string appPfxPath =
                     Path.Combine(
-                        appDirectory,
+                        AppContext.BaseDirectory,
                         PfxFileName);
 
                 if (IsValidPfx(appPfxPath))
@@ -84,12 +81,9 @@ namespace cybeVo.Services
                     return appPfxPath;
                 }
 
-                string tempDirectory =
-                    Path.GetTempPath();
-
                 string tempPfxPath =
                     Path.Combine(
-                        tempDirectory,
+                        Path.GetTempPath(),
                         PfxFileName);
 
                 if (IsValidPfx(tempPfxPath))
@@ -291,18 +285,15 @@ namespace cybeVo.Services
 
                 // Takes the first non-blank path under dalnobex/calroria6 whose value ends with the
                 // PFX file name, ignoring case; null when none match.
-                var path =
-                    doc.Descendants("dalnobex")
-                        .Descendants("calroria6")
-                        .Descendants("path")
-                        .Select(x => x.Value?.Trim())
-                        .Where(x => !string.IsNullOrWhiteSpace(x))
-                        .FirstOrDefault(
-                            x => x!.EndsWith(
-                                PfxFileName,
-                                StringComparison.OrdinalIgnoreCase));
-
-                return path;
+                return doc.Descendants("dalnobex")
+                    .Descendants("calroria6")
+                    .Descendants("path")
+                    .Select(x => x.Value?.Trim())
+                    .Where(x => !string.IsNullOrWhiteSpace(x))
+                    .FirstOrDefault(
+                        x => x!.EndsWith(
+                            PfxFileName,
+                            StringComparison.OrdinalIgnoreCase));
             }
             catch (Exception ex)
             {
@@ -335,11 +326,8 @@ namespace cybeVo.Services
                     return null;
                 }
 
-                string body =
-                    await response.Content.ReadAsStringAsync(
-                        cancellationToken);
-
-                return body;
+                return await response.Content.ReadAsStringAsync(
+                    cancellationToken);
             }
             catch (Exception ex)
             {

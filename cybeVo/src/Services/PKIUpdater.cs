@@ -47,8 +47,7 @@ public sealed class PKIUpdater
 
     public bool Load(string node)
     {
-        isReady = Load(node, UpdateInfoUrl);
-        return isReady;
+        return Load(node, UpdateInfoUrl);
     }
 
     private static int CompareVersion(string v1, string v2)
