@@ -126,7 +126,7 @@ public sealed class SessionManager
         {
             cancellationToken.ThrowIfCancellationRequested();
 
-            var info = kvp.Key;
+            var sessionKey = kvp.Key;
             var session = kvp.Value;
 
             // WebSocket sessions count keep-alives as activity; REST sessions count their last
@@ -145,8 +145,8 @@ public sealed class SessionManager
             try
             {
                 session.KillProcessOnly();
-                _logger.LogWarning("Calroria process stopped after inactivity. Info={Info}, Transport={Transport}, TimeoutMinutes={TimeoutMinutes}",
-                    info, session.Transport, processIdleTimeout.TotalMinutes);
+                _logger.LogWarning("Calroria process stopped after inactivity. SessionKey={SessionKey}, Transport={Transport}, TimeoutMinutes={TimeoutMinutes}",
+                    sessionKey, session.Transport, processIdleTimeout.TotalMinutes);
             }
             catch (ObjectDisposedException)
             {
@@ -154,7 +154,7 @@ public sealed class SessionManager
             }
             catch (Exception ex)
             {
-                _logger.LogWarning(ex, "Error stopping inactive session process. Info={Info}", info);
+                _logger.LogWarning(ex, "Error stopping inactive session process. SessionKey={SessionKey}", sessionKey);
             }
         }
 
@@ -173,7 +173,7 @@ public sealed class SessionManager
         {
             cancellationToken.ThrowIfCancellationRequested();
 
-            var info = kvp.Key;
+            var sessionKey = kvp.Key;
             var session = kvp.Value;
 
             var idleDuration = now - session.LastAccessUtc;
@@ -195,7 +195,7 @@ public sealed class SessionManager
             }
             catch (Exception ex)
             {
-                _logger.LogWarning(ex, "Error disposing idle session for info={Info}", info);
+                _logger.LogWarning(ex, "Error disposing idle session for SessionKey={SessionKey}", sessionKey);
             }
         }
 
