@@ -22,7 +22,7 @@ public partial class IranCertInstaller : Form
         var version = System.Reflection.Assembly.GetExecutingAssembly().GetName().Version?.ToString();
         this.Text = "Iran Certificates Installer - Version:" + version;
 
-        while (!myCertificates.isAvaiable){ System.Threading.Thread.Sleep(1000); }
+        while (!myCertificates.isAvailable){ System.Threading.Thread.Sleep(1000); }
 
         //فهرست گواهی های موجود
         LoadCertificatesList();

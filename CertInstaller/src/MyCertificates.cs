@@ -19,35 +19,35 @@ class MyCertificates
     }
 
     XmlDocument? certList;
-    private bool _isAvaiable = false;
-    public bool isAvaiable
+    private bool _isAvailable = false;
+    public bool isAvailable
     {
         get
         {
-            return _isAvaiable;
+            return _isAvailable;
         }
     }
     public MyCertificates()
     {
-        _MyCertificates(Environment.GetEnvironmentVariable("CERTLIST_URI") ?? "https://download.certlist.example/certificates/certList.xml");
+        LoadCertList(Environment.GetEnvironmentVariable("CERTLIST_URI") ?? "https://download.certlist.example/certificates/certList.xml");
     }
     public MyCertificates(string certListURI)
     {
-        _MyCertificates(certListURI);
+        LoadCertList(certListURI);
     }
-    private void _MyCertificates(string certListURI)
+    private void LoadCertList(string certListURI)
     {
         try
         {
             certList = new XmlDocument();
             certList.Load(certListURI);
 
-            _isAvaiable = true;
+            _isAvailable = true;
         }
         catch
         {
             certList = null;
-            _isAvaiable = false;
+            _isAvailable = false;
         }
     }
 

@@ -106,7 +106,7 @@ public sealed class CertInstallerTests : IClassFixture<StandInServer>, IDisposab
     {
         var certificates = new MyCertificates("http://127.0.0.1:1/certList.xml");
 
-        Assert.False(certificates.isAvaiable);
+        Assert.False(certificates.isAvailable);
         Assert.Null(certificates.listOfAllCertificates(StoreLocation.CurrentUser));
     }
 
