@@ -56,10 +56,7 @@ class MyCertificates
         try
         {
             using HttpClient client = new HttpClient();
-            Task<byte[]?> getBytesAsync = client.GetByteArrayAsync(path);
-            getBytesAsync.Wait();
-
-            return getBytesAsync.Result;
+            return client.GetByteArrayAsync(path).Result;
         }
         catch(Exception)
         {
@@ -72,10 +69,7 @@ class MyCertificates
         try
         {
             using HttpClient client = new HttpClient();
-            Task<byte[]?> getBytesAsync = client.GetByteArrayAsync(path);
-            getBytesAsync.Wait();
-
-            return new X509Certificate2(getBytesAsync.Result);
+            return new X509Certificate2(client.GetByteArrayAsync(path).Result);
         }
         catch (Exception)
         {
@@ -224,8 +218,7 @@ class MyCertificates
             X509Certificate2Collection certs = store.Certificates.Find(X509FindType.FindByThumbprint, cert.thumbprint, false);
             if (certs.Count <= 0)
             {
-                var response = ReadFile(cert.path);
-                var certFile = response.Result;
+                var certFile = ReadFile(cert.path).Result;
                 X509Certificate2 certificate = new X509Certificate2(certFile);
                 if (!string.Equals(certificate.Thumbprint, cert.thumbprint?.Replace(" ", "").Trim(), StringComparison.OrdinalIgnoreCase))
                 {
