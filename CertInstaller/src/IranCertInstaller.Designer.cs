@@ -31,8 +31,8 @@ partial class IranCertInstaller
         btnSelAll = new Button();
         clbLocal = new CheckedListBox();
         lblLocalMachine = new Label();
-        label2 = new Label();
-        label3 = new Label();
+        lblCurrentUser = new Label();
+        lblRightClickHint = new Label();
         SuspendLayout();
         // 
         // clbCurrent
@@ -106,24 +106,24 @@ partial class IranCertInstaller
         lblLocalMachine.TabIndex = 6;
         lblLocalMachine.Text = "Local Machine Certificates :";
         // 
-        // label2
+        // lblCurrentUser
         // 
-        label2.AutoSize = true;
-        label2.Location = new Point(12, 5);
-        label2.Name = "label2";
-        label2.Size = new Size(141, 15);
-        label2.TabIndex = 7;
-        label2.Text = "Current User Certificates :";
+        lblCurrentUser.AutoSize = true;
+        lblCurrentUser.Location = new Point(12, 5);
+        lblCurrentUser.Name = "lblCurrentUser";
+        lblCurrentUser.Size = new Size(141, 15);
+        lblCurrentUser.TabIndex = 7;
+        lblCurrentUser.Text = "Current User Certificates :";
         // 
-        // label3
+        // lblRightClickHint
         // 
-        label3.AutoSize = true;
-        label3.Enabled = false;
-        label3.Location = new Point(5, 534);
-        label3.Name = "label3";
-        label3.Size = new Size(195, 15);
-        label3.TabIndex = 8;
-        label3.Text = "Please right click to show certificate";
+        lblRightClickHint.AutoSize = true;
+        lblRightClickHint.Enabled = false;
+        lblRightClickHint.Location = new Point(5, 534);
+        lblRightClickHint.Name = "lblRightClickHint";
+        lblRightClickHint.Size = new Size(195, 15);
+        lblRightClickHint.TabIndex = 8;
+        lblRightClickHint.Text = "Please right click to show certificate";
         // 
         // IranCertInstaller
         // 
@@ -132,8 +132,8 @@ partial class IranCertInstaller
         AutoScaleMode = AutoScaleMode.Font;
         CancelButton = btnCancel;
         ClientSize = new Size(770, 575);
-        Controls.Add(label3);
-        Controls.Add(label2);
+        Controls.Add(lblRightClickHint);
+        Controls.Add(lblCurrentUser);
         Controls.Add(lblLocalMachine);
         Controls.Add(clbLocal);
         Controls.Add(btnSelAll);
@@ -160,6 +160,6 @@ partial class IranCertInstaller
     private Button btnSelAll;
     private CheckedListBox clbLocal;
     private Label lblLocalMachine;
-    private Label label2;
-    private Label label3;
+    private Label lblCurrentUser;
+    private Label lblRightClickHint;
 }
