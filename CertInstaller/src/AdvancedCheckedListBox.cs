@@ -58,7 +58,7 @@ public class AdvancedCheckedListBox : CheckedListBox
     public void SetItemEnabled(int index, bool enabled)
     {
         if (index < 0 || index >= this.Items.Count)
-            throw new ArgumentOutOfRangeException("index");
+            throw new ArgumentOutOfRangeException(nameof(index));
 
         try
         {
@@ -216,9 +216,9 @@ public class AdvancedCheckedListBox : CheckedListBox
     }
     private void DrawDisabledItem(Graphics g, int index, Rectangle rect)
     {
-        using (var fontBrush = new SolidBrush(BackColor))
+        using (var backgroundBrush = new SolidBrush(BackColor))
         {
-            g.FillRectangle(fontBrush, rect);
+            g.FillRectangle(backgroundBrush, rect);
         }
 
         int checkSize = 13;
