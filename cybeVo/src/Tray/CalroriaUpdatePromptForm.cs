@@ -374,7 +374,7 @@ public sealed class CalroriaUpdatePromptForm : Form
                 ? "The update could not be installed."
                 : "The files could not be repaired.";
             _statusLabel.ForeColor = Color.Firebrick;
-            _progressBar.Value = 0;
+            _progressBar.Value = _progressBar.Minimum;
             _installButton.Text = "Retry";
             _installButton.Enabled = true;
             // Before success, FinishDialog gives Cancel and RestartNow stays false whatever the
@@ -392,7 +392,7 @@ public sealed class CalroriaUpdatePromptForm : Form
             ? "Update installed successfully. Please restart Windows."
             : "Files repaired successfully. Please restart Windows.";
         _statusLabel.ForeColor = Color.FromArgb(22, 120, 70);
-        _progressBar.Value = 100;
+        _progressBar.Value = _progressBar.Maximum;
         _restartLabel.Text = "Choose when Windows should restart.";
         _installButton.Text = "Restart now";
         _installButton.Enabled = true;
